@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -22,6 +23,7 @@ namespace VelviRa
         private readonly Umgebung _umgebung;
         private readonly Einstellungen _einstellungen;
         private readonly Spielzeit _spielzeit;
+        private readonly Bruecke _bruecke;
         private readonly Timer _spielzeitUhr = new Timer { Interval = 30000 };
         private DateTime _letzteBuchung = DateTime.Now;
         private WebView2 _webView;
@@ -35,6 +37,7 @@ namespace VelviRa
             _umgebung = Umgebung.Erstellen(optionen.Testwurzel);
             _einstellungen = Einstellungen.Laden(_umgebung);
             _spielzeit = new Spielzeit(_umgebung);
+            _bruecke = new Bruecke(_umgebung, _einstellungen, _spielzeit, delegate { WindowState = FormWindowState.Minimized; });
             Text = "NorvaDex Launcher";
             ClientSize = new Size(1000, 680);
             StartPosition = FormStartPosition.CenterScreen;
@@ -115,11 +118,22 @@ namespace VelviRa
             kern.Settings.AreDefaultContextMenusEnabled = _optionen.Debug;
             kern.AddWebResourceRequestedFilter(Seitenadresse + "*", CoreWebView2WebResourceContext.All);
             kern.WebResourceRequested += RessourceLiefern;
-            if (_optionen.Bildschirmfoto != null)
-            {
-                kern.NavigationCompleted += async delegate { await SeiteFotografieren(); };
-            }
+            kern.WebMessageReceived += NachrichtBeantworten;
             kern.Navigate(Seitenadresse + "index.html" + (string.IsNullOrEmpty(_optionen.Reiter) ? "" : "#" + _optionen.Reiter));
+        }
+
+        /// <summary>Reicht eine Nachricht der Seite an die Brücke und schickt die Antwort zurück.</summary>
+        private async void NachrichtBeantworten(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        {
+            Dictionary<string, object> antwort = await _bruecke.Beantworten(e.WebMessageAsJson);
+            if (_webView == null) return;
+            _webView.CoreWebView2.PostWebMessageAsJson(Json.Schreiben(antwort));
+            // The screenshot waits until the page has shown the check report.
+            if (_optionen.Bildschirmfoto != null && (string)antwort["typ"] == "pruefen")
+            {
+                await Task.Delay(500);
+                await SeiteFotografieren();
+            }
         }
 
         private async Task SeiteFotografieren()

@@ -13,6 +13,24 @@ namespace VelviRa.Tests
     {
         public static readonly string Repo = RepoSuchen();
 
+        /// <summary>Hierhin schreibt Aktionen statt zu öffnen (FLL_TROCKEN).</summary>
+        public static readonly string Trocken = Path.Combine(Path.GetTempPath(), "velvira-trocken-" + Guid.NewGuid().ToString("N") + ".txt");
+
+        static Testhilfe()
+        {
+            // Set before Aktionen and Ziele read them.
+            Environment.SetEnvironmentVariable("FLL_TROCKEN", Trocken);
+        }
+
+        /// <summary>Die Zeilen, die Aktionen seit dem letzten Aufruf geschrieben hat.</summary>
+        public static string[] TrockenZeilen()
+        {
+            if (!File.Exists(Trocken)) return new string[0];
+            string[] zeilen = File.ReadAllLines(Trocken);
+            File.Delete(Trocken);
+            return zeilen;
+        }
+
         private static string RepoSuchen()
         {
             string ordner = AppDomain.CurrentDomain.BaseDirectory;
