@@ -48,7 +48,20 @@ namespace VelviRa
                         ? null : "Diese Einstellung gibt es nicht.");
                     break;
                 case "cache_leeren":
-                    antwort = await CacheLeeren();
+                    antwort = CacheDaten(await CacheLeeren());
+                    break;
+                case "verbinden":
+                    antwort = await Verbinden();
+                    break;
+                case "status":
+                    antwort = await Status();
+                    break;
+                case "galerie":
+                    // Null tells the page that the gallery is not reachable.
+                    antwort = new Dictionary<string, object> { { "galerie", await Webdaten.GalerieHolen() } };
+                    break;
+                case "spielzeit":
+                    antwort = new Dictionary<string, object> { { "spielzeit", _spielzeit.AlsDaten(DateTime.Now, Spielzeit.SpielLaeuft(_umgebung)) } };
                     break;
                 default:
                     antwort = new Dictionary<string, object> { { "fehler", "Unbekannte Nachricht." } };
@@ -108,7 +121,7 @@ namespace VelviRa
             };
         }
 
-        private async Task<Dictionary<string, object>> CacheLeeren()
+        private async Task<Cache.Ergebnis> CacheLeeren()
         {
             Cache.Ergebnis erg = await Task.Run(() => Cache.Leeren(_umgebung));
             // As in Konsole.CacheLeeren: the time is only noted when FiveM did not run.
@@ -117,12 +130,54 @@ namespace VelviRa
                 _einstellungen.CacheGeleert = Einstellungen.JetztUnix();
                 _einstellungen.Speichern();
             }
+            return erg;
+        }
+
+        private static Dictionary<string, object> CacheDaten(Cache.Ergebnis erg)
+        {
             return new Dictionary<string, object>
             {
                 { "fivem_lief", erg.FiveMLief },
                 { "vorher", erg.Vorher },
                 { "nachher", erg.Nachher },
                 { "uebersprungen", erg.Uebersprungen }
+            };
+        }
+
+        /// <summary>Leert bei Bedarf den Cache, startet TeamSpeak mit und verbindet mit dem Server.</summary>
+        private async Task<Dictionary<string, object>> Verbinden()
+        {
+            bool geleert = false;
+            if (_einstellungen.CacheAutoLeeren)
+            {
+                // The server names the time of its last content change; a cache older than that
+                // is cleared before connecting.
+                long? stand = await Webdaten.CacheStandHolen();
+                if (stand.HasValue && stand.Value > _einstellungen.CacheGeleert)
+                    geleert = !(await CacheLeeren()).FiveMLief;
+            }
+            if (_einstellungen.TeamSpeakMitstarten) Aktionen.Oeffnen(Ziele.TeamSpeak);
+            bool verbunden = Aktionen.Oeffnen(Ziele.Verbinden);
+            if (verbunden && _einstellungen.NachVerbindenMinimieren) _minimieren();
+            return new Dictionary<string, object>
+            {
+                { "verbunden", verbunden },
+                { "cache_geleert", geleert },
+                { "fehler", verbunden ? null : "FiveM ließ sich nicht starten. Ist FiveM installiert?" }
+            };
+        }
+
+        private static async Task<Dictionary<string, object>> Status()
+        {
+            Task<Aktionen.ServerStatus> status = Aktionen.StatusHolen();
+            Task<int?> ping = Webdaten.PingMessen();
+            await Task.WhenAll(status, ping);
+            return new Dictionary<string, object>
+            {
+                { "online", status.Result.Online },
+                { "spieler", status.Result.Spieler },
+                { "max", status.Result.Max },
+                { "ping", ping.Result }
             };
         }
     }

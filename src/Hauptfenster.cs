@@ -171,11 +171,29 @@ namespace VelviRa
             }
         }
 
-        private void RessourceLiefern(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+        /// <summary>Inhalt (null, wenn es ihn nicht gibt) und Inhaltstyp zu einem Pfad der Seite:
+        /// eine eingebettete Datei oder ein Bild der Galerie.</summary>
+        internal static async Task<(byte[] daten, string typ)> SeitenDatei(string pfad)
         {
-            string pfad = new Uri(e.Request.Uri).AbsolutePath.TrimStart('/');
-            byte[] daten = Einbettung.Ressource(RessourcenName(pfad));
-            e.Response = Antwort(daten, Inhaltstyp(pfad));
+            const string galerie = "galerie/";
+            if (pfad.StartsWith(galerie, StringComparison.Ordinal))
+                return (await Webdaten.BildHolen(pfad.Substring(galerie.Length)), Webdaten.MimeTyp(pfad));
+            return (Einbettung.Ressource(RessourcenName(pfad)), Inhaltstyp(pfad));
+        }
+
+        private async void RessourceLiefern(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+        {
+            // Gallery pictures are fetched from the server, so the answer is deferred.
+            CoreWebView2Deferral aufschub = e.GetDeferral();
+            try
+            {
+                (byte[] daten, string typ) = await SeitenDatei(new Uri(e.Request.Uri).AbsolutePath.TrimStart('/'));
+                if (_webView != null) e.Response = Antwort(daten, typ);
+            }
+            finally
+            {
+                aufschub.Complete();
+            }
         }
 
         private CoreWebView2WebResourceResponse Antwort(byte[] daten, string typ)

@@ -123,7 +123,7 @@ namespace VelviRa
                 using (var tcp = new System.Net.Sockets.TcpClient(System.Net.Sockets.AddressFamily.InterNetwork))
                 {
                     var uhr = Stopwatch.StartNew();
-                    var verbunden = tcp.ConnectAsync("203.0.113.10", 30120);
+                    var verbunden = tcp.ConnectAsync(Ziele.PingAdresse, Ziele.PingPort);
                     // The timeout is enforced by racing against a delay, because ConnectAsync here
                     // takes no cancellation token.
                     var zeit = await Task.WhenAny(verbunden, Task.Delay(2500)).ConfigureAwait(false);

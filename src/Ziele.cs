@@ -60,6 +60,11 @@ namespace VelviRa
         public static readonly string StatusAdresse =
             Umgebungsvariable("FLL_STATUS_URL") ?? Status;
 
+        /// <summary>Der Host für die Ping-Messung; FLL_PING_HOST biegt ihn wie
+        /// die Status-Adresse auf einen Test-Server um.</summary>
+        public static readonly string PingAdresse =
+            Umgebungsvariable("FLL_PING_HOST") ?? PingHost;
+
         /// <summary>Basisadresse der Webanwendung, stets mit Schrägstrich
         /// am Ende.</summary>
         public static readonly string WebBasis =

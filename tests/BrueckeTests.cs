@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace VelviRa.Tests
@@ -88,7 +92,105 @@ namespace VelviRa.Tests
         public void SeitendateienSindUnterIhrenNamenEingebettet()
         {
             foreach (string datei in Directory.GetFiles(Path.Combine(Testhilfe.Repo, "src", "Seite")))
-                Assert.Equal(File.ReadAllBytes(datei), Einbettung.Ressource(Hauptfenster.RessourcenName(Path.GetFileName(datei))));
+                Assert.Equal(File.ReadAllBytes(datei), Hauptfenster.SeitenDatei(Path.GetFileName(datei)).Result.daten);
+            Assert.Equal("text/html; charset=utf-8", Hauptfenster.SeitenDatei("index.html").Result.typ);
+        }
+
+        private string CacheDatei()
+        {
+            return Testhilfe.Anlegen(Cache.DatenOrdner(Umgebung.Erstellen(_wurzel)), Path.Combine("cache", "alt.bin"), "x");
+        }
+
+        [Fact]
+        public void VerbindenLeertDenCacheStartetTeamSpeakUndMinimiert()
+        {
+            string datei = CacheDatei();
+            Bruecke bruecke = Neu();
+            foreach (string schluessel in new[] { "cache_auto_leeren", "teamspeak_mitstarten", "nach_verbinden_minimieren" })
+                Senden(bruecke, new { typ = "einstellung", schluessel, wert = true });
+            Testserver.Json("web/server.json", "{\"cache_stand\": " + (Einstellungen.JetztUnix() + 60) + "}");
+            Testhilfe.TrockenZeilen();
+
+            Dictionary<string, object> antwort = Senden(bruecke, new { typ = "verbinden" });
+            Assert.True((bool)antwort["verbunden"]);
+            Assert.True((bool)antwort["cache_geleert"]);
+            Assert.False(File.Exists(datei));
+            Assert.True(Einstellungen.Laden(Umgebung.Erstellen(_wurzel)).CacheGeleert > 0);
+            Assert.Equal(new[] { "OEFFNEN " + Ziele.TeamSpeak, "OEFFNEN " + Ziele.Verbinden }, Testhilfe.TrockenZeilen());
+            Assert.True(_minimiert);
+        }
+
+        [Fact]
+        public void VerbindenOhneEinstellungenVerbindetNur()
+        {
+            string datei = CacheDatei();
+            Testserver.Json("web/server.json", "{\"cache_stand\": " + (Einstellungen.JetztUnix() + 60) + "}");
+            Bruecke bruecke = Neu();
+            Testhilfe.TrockenZeilen();
+
+            Assert.False((bool)Senden(bruecke, new { typ = "verbinden" })["cache_geleert"]);
+            Assert.True(File.Exists(datei));
+            Assert.Equal(new[] { "OEFFNEN " + Ziele.Verbinden }, Testhilfe.TrockenZeilen());
+            Assert.False(_minimiert);
+        }
+
+        [Fact]
+        public void StatusMitSpielernUndPingOderOffline()
+        {
+            Testserver.Json("status", "{\"clients\": 17, \"sv_maxclients\": 64}");
+            TcpListener spielserver = new TcpListener(IPAddress.Loopback, Ziele.PingPort);
+            spielserver.Start();
+            Dictionary<string, object> antwort;
+            try
+            {
+                antwort = Senden(Neu(), new { typ = "status" });
+            }
+            finally
+            {
+                spielserver.Stop();
+            }
+            Assert.True((bool)antwort["online"]);
+            Assert.Equal(17, antwort["spieler"]);
+            Assert.Equal(64, antwort["max"]);
+            Assert.NotNull(antwort["ping"]);
+
+            Tuple<byte[], string> weg;
+            Testserver.Dateien.TryRemove("status", out weg);
+            antwort = Senden(Neu(), new { typ = "status" });
+            Assert.False((bool)antwort["online"]);
+            Assert.Null(antwort["ping"]);
+        }
+
+        [Fact]
+        public void GalerieGefiltertUndBilderMitInhaltstyp()
+        {
+            Testserver.Json("web/galerie.json", "{\"tages\": 2, \"stand\": 5, \"bilder\": [" +
+                "{\"bild\": \"../geheim.png\"}, {\"bild\": \"galerie/a.png\", \"autor\": \"Ana\"}, {\"bild\": \"galerie/b.webp\", \"autor\": \"Ben\", \"likes\": 3}]}");
+            Testserver.Dateien["web/galerie/b.webp"] = Tuple.Create(new byte[] { 1, 2, 3 }, "image/webp");
+            Dictionary<string, object> galerie = (Dictionary<string, object>)Senden(Neu(), new { typ = "galerie" })["galerie"];
+            object[] bilder = (object[])galerie["bilder"];
+            Assert.Equal(2, bilder.Length);
+            Assert.Equal(1, galerie["tages"]);
+            Assert.Equal("galerie/b.webp", ((Dictionary<string, object>)bilder[1])["bild"]);
+
+            (byte[] daten, string typ) = Hauptfenster.SeitenDatei("galerie/b.webp").Result;
+            Assert.Equal(new byte[] { 1, 2, 3 }, daten);
+            Assert.Equal("image/webp", typ);
+            Assert.Null(Hauptfenster.SeitenDatei("galerie/fehlt.png").Result.daten);
+
+            Tuple<byte[], string> weg;
+            Testserver.Dateien.TryRemove("web/galerie.json", out weg);
+            Assert.Null(Senden(Neu(), new { typ = "galerie" })["galerie"]);
+        }
+
+        [Fact]
+        public void SpielzeitAntwortetDieWoche()
+        {
+            string heute = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            Testhilfe.Anlegen(_wurzel, Path.Combine("APPDATA", "VelviRa", "spielzeit.json"), "{\"tage\": {\"" + heute + "\": 3600}}");
+            Dictionary<string, object> spielzeit = (Dictionary<string, object>)Senden(Neu(), new { typ = "spielzeit" })["spielzeit"];
+            Assert.Equal(3600L, ((object[])spielzeit["woche"])[(int)spielzeit["heute"]]);
+            Assert.False((bool)spielzeit["laeuft"]);
         }
     }
 }

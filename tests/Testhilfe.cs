@@ -20,6 +20,10 @@ namespace VelviRa.Tests
         {
             // Set before Aktionen and Ziele read them.
             Environment.SetEnvironmentVariable("FLL_TROCKEN", Trocken);
+            Environment.SetEnvironmentVariable("FLL_STATUS_URL", Testserver.Basis + "status");
+            Environment.SetEnvironmentVariable("FLL_WEB_BASIS", Testserver.Basis + "web/");
+            Environment.SetEnvironmentVariable("FLL_PING_HOST", "127.0.0.1");
+            Testserver.Starten();
         }
 
         /// <summary>Die Zeilen, die Aktionen seit dem letzten Aufruf geschrieben hat.</summary>
