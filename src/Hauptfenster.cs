@@ -21,7 +21,6 @@ namespace VelviRa
 
         private readonly Optionen _optionen;
         private readonly Umgebung _umgebung;
-        private readonly Einstellungen _einstellungen;
         private readonly Spielzeit _spielzeit;
         private readonly Bruecke _bruecke;
         private readonly Timer _spielzeitUhr = new Timer { Interval = 30000 };
@@ -35,9 +34,8 @@ namespace VelviRa
         {
             _optionen = optionen;
             _umgebung = Umgebung.Erstellen(optionen.Testwurzel);
-            _einstellungen = Einstellungen.Laden(_umgebung);
             _spielzeit = new Spielzeit(_umgebung);
-            _bruecke = new Bruecke(_umgebung, _einstellungen, _spielzeit, delegate { WindowState = FormWindowState.Minimized; });
+            _bruecke = new Bruecke(_umgebung, Einstellungen.Laden(_umgebung), _spielzeit, delegate { WindowState = FormWindowState.Minimized; });
             Text = "NorvaDex Launcher";
             ClientSize = new Size(1000, 680);
             StartPosition = FormStartPosition.CenterScreen;
