@@ -115,7 +115,7 @@ namespace VelviRa
             // `Vorher` minus `Nachher` is the number of bytes freed. Files that were skipped
             // remain in `Nachher`.
             ergebnis.Nachher = Groesse(u);
-            ergebnis.Geleert = true;
+            ergebnis.Geleert = ergebnis.Uebersprungen == 0;
             return ergebnis;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -26,6 +27,16 @@ namespace VelviRa.Tests
             Assert.Contains("[FEHLT]   FiveM", text);
         }
 
+        /// <summary>Sperrt eine Datei gegen Löschen, auch für root (chattr).</summary>
+        private static void Unveraenderlich(string datei, bool an)
+        {
+            using (Process p = Process.Start("chattr", (an ? "+i" : "-i") + " \"" + datei + "\""))
+            {
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
         [Fact]
         public void CacheLeerenLeertDieOrdnerAusserWennFiveMLaeuft()
         {
@@ -39,6 +50,21 @@ namespace VelviRa.Tests
             foreach (string name in Cache.Ordnernamen)
                 Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(daten, name)));
             Assert.True(Einstellungen.Laden(Umgebung.Erstellen(wurzel)).CacheGeleert > 0);
+
+            // A file that cannot be deleted (on Windows one that FiveM holds open): the rest is
+            // cleared, the exit code says the cache is not empty.
+            Testhilfe.Anlegen(daten, Path.Combine("cache", "unter", "frei.bin"), "1");
+            string gesperrt = Testhilfe.Anlegen(daten, Path.Combine("cache", "gesperrt.bin"), "1");
+            Unveraenderlich(gesperrt, true);
+            try
+            {
+                Assert.Equal(1, Testhilfe.Starten(out text, "--cache-leeren", "--testwurzel", wurzel));
+                Assert.Contains("nachher 1 Bytes, gesperrt 1", text);
+            }
+            finally
+            {
+                Unveraenderlich(gesperrt, false);
+            }
 
             File.AppendAllText(Path.Combine(wurzel, "prozesse.txt"), "FiveM\n");
             string bleibt = Testhilfe.Anlegen(daten, Path.Combine("cache", "datei.bin"), "1");
