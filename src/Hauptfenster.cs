@@ -93,7 +93,8 @@ namespace VelviRa
         /// <summary>Bucht die Zeit seit der letzten Buchung, solange das Spiel läuft.</summary>
         internal void SpielzeitBuchen(DateTime jetzt)
         {
-            double sekunden = (jetzt - _letzteBuchung).TotalSeconds;
+            // A gap longer than one tick means the PC slept; only one tick counts as play.
+            double sekunden = Math.Min((jetzt - _letzteBuchung).TotalSeconds, _spielzeitUhr.Interval / 1000.0);
             _letzteBuchung = jetzt;
             if (!Spielzeit.SpielLaeuft(_umgebung)) return;
             _spielzeit.Hinzufuegen(jetzt, sekunden);

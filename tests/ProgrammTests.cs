@@ -95,6 +95,10 @@ namespace VelviRa.Tests
             File.AppendAllText(Path.Combine(wurzel, "prozesse.txt"), "FiveM_b2802_GTAProcess\n");
             new Hauptfenster(Optionen.Lesen(new[] { "--testwurzel", wurzel })).SpielzeitBuchen(spaeter);
             Assert.InRange(Heute(wurzel, spaeter), 29L, 31L);
+
+            // A gap of hours between two ticks is a PC asleep, not play: it counts one tick.
+            new Hauptfenster(Optionen.Lesen(new[] { "--testwurzel", wurzel })).SpielzeitBuchen(DateTime.Now.AddHours(8));
+            Assert.InRange((long)new Spielzeit(Umgebung.Erstellen(wurzel)).AlsDaten(DateTime.Now, false)["gesamt"], 59L, 61L);
         }
 
         private static long Heute(string wurzel, DateTime zeit)
