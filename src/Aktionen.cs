@@ -26,7 +26,7 @@ namespace VelviRa
                 AllowAutoRedirect = true,
                 UseCookies = false
             });
-            c.DefaultRequestHeaders.UserAgent.ParseAdd("VelviRa/2.3.3");
+            c.DefaultRequestHeaders.UserAgent.ParseAdd("VelviRa/" + Programm.Version);
             //Zeitgrenzen setzt jeder Aufruf selbst.
             c.Timeout = Timeout.InfiniteTimeSpan;
             return c;
