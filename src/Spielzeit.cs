@@ -37,8 +37,8 @@ namespace VelviRa
                     // exact format is dropped and disappears with the next save.
                     foreach (var kv in geleistet)              // ungültige Tage (etwa 2026-13-45) überspringen
                     {
-                        DateTime tier;
-                        if (DateTime.TryParseExact(kv.Key, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out tier))
+                        DateTime datum;
+                        if (DateTime.TryParseExact(kv.Key, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out datum))
                             _tage[kv.Key] = Convert.ToDouble(kv.Value, CultureInfo.InvariantCulture);
                     }
                 }
@@ -262,19 +262,19 @@ namespace VelviRa
             if (System.IO.File.Exists(regDatei))
             {
                 // "{WURZEL}" in Werten steht für die Testwurzel
-                foreach (var laden in Json.LesenObjekt(System.IO.File.ReadAllText(regDatei)))
+                foreach (var schluessel in Json.LesenObjekt(System.IO.File.ReadAllText(regDatei)))
                 {
                     var blatt = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    var unterWerte = laden.Value as Dictionary<string, object>;
+                    var unterWerte = schluessel.Value as Dictionary<string, object>;
                     if (unterWerte != null)
-                        foreach (var inneren in unterWerte)
+                        foreach (var wert in unterWerte)
                         {
-                            var text = inneren.Value as string;
-                            blatt[inneren.Key] = text != null ? text.Replace("{WURZEL}", _wurzel) : inneren.Value;
+                            var text = wert.Value as string;
+                            blatt[wert.Key] = text != null ? text.Replace("{WURZEL}", _wurzel) : wert.Value;
                         }
                     // Keys are stored without a trailing backslash so lookups of the form ansicht
                     // + "\\" + schluessel match.
-                    _reg[laden.Key.TrimEnd('\\')] = blatt;
+                    _reg[schluessel.Key.TrimEnd('\\')] = blatt;
                 }
             }
             var prozDatei = System.IO.Path.Combine(_wurzel, "prozesse.txt");

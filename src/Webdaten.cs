@@ -126,9 +126,9 @@ namespace VelviRa
                     var verbunden = tcp.ConnectAsync(Ziele.PingAdresse, Ziele.PingPort);
                     // The timeout is enforced by racing against a delay, because ConnectAsync here
                     // takes no cancellation token.
-                    var zeit = await Task.WhenAny(verbunden, Task.Delay(2500)).ConfigureAwait(false);
+                    var erster = await Task.WhenAny(verbunden, Task.Delay(2500)).ConfigureAwait(false);
                     uhr.Stop();
-                    if (zeit == verbunden && !verbunden.IsFaulted && tcp.Connected)
+                    if (erster == verbunden && !verbunden.IsFaulted && tcp.Connected)
                     {
                         // Clamped to at least 1 ms so a successful measurement is never reported
                         // as 0.
